@@ -1,0 +1,8 @@
+using System.Net.Http;
+
+namespace Cyvevio.DirScan.Services.Enroll;
+
+/// <summary>A pairing ticket with its tenant and expiry.</summary>
+public sealed record PairingClaim(string Ticket, string TenantSlug, string ExpiresAt);
+/// <summary>A claim poll reply.</summary>
+public sealed record PairingStatus(string Status);
