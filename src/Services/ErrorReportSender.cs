@@ -59,3 +59,43 @@ internal sealed class RateCap
         }
     }
 }
+
+/// <summary>
+/// Admits a report through one <see cref="RateCap"/>, fills it and posts it to the server's
+/// /agents/errors. Sending never throws; a failure is only logged.
+/// </summary>
+internal static class ErrorReportSender
+{
+    /// <summary>At most five reports in ten minutes; tests may put in a fresh cap.</summary>
+    internal static RateCap Cap = new(5, TimeSpan.FromMinutes(10));
+
+    public static async Task SendAsync(Exception ex)
+    {
+        try
+        {
+            if (!Cap.Admit(DateTime.UtcNow))
+            {
+                Log.Warn("오류 보고 한도를 넘어 보내지 않았습니다: " + ex.Message);
+                return;
+            }
+            var settings = State.SettingsStore.Load();
+            var report = new ErrorReport
+            {
+                OccurredAt = DateTimeOffset.UtcNow,
+                Message = ex.Message,
+                ErrorType = ex.GetType().FullName ?? ex.GetType().Name,
+                Cause = ex.InnerException is null ? "" : Errs.Flatten(ex.InnerException),
+                Detail = ex.StackTrace ?? "",
+                RecentLog = Log.Recent(),
+                AgentVersion = typeof(ErrorReportSender).Assembly.GetName().Version?.ToString() ?? "",
+                Os = System.Runtime.InteropServices.RuntimeInformation.OSDescription,
+                Erp = settings.Erp ?? "",
+            };
+            await new AgentApi(settings).PostErrorAsync(report);
+        }
+        catch (Exception sendError)
+        {
+            Log.Warn("오류 보고를 보내지 못했습니다: " + Errs.Flatten(sendError));
+        }
+    }
+}

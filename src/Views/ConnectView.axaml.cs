@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Cyvevio.DirScan.Controls;
@@ -13,6 +14,14 @@ namespace Cyvevio.DirScan.Views;
 
 public partial class ConnectView : UserControl
 {
+    public ConnectView()
+    {
+        BuildLayout();
+    }
+
+    /// <summary>후보 한 줄: 데이터베이스 이름과 서버.</summary>
+    private Control BuildCandidateItem(DiscoveryCandidate candidate) => BuildConnectionHeader();
+
     private void BuildLayout()
     {
         // Children are stacked top to bottom in the order they are added below. Visibility

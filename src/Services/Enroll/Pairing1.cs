@@ -6,3 +6,5 @@ namespace Cyvevio.DirScan.Services.Enroll;
 public sealed record PairingClaim(string Ticket, string TenantSlug, string ExpiresAt);
 /// <summary>A claim poll reply.</summary>
 public sealed record PairingStatus(string Status);
+/// <summary>페어링 완료로 받은 에이전트 키.</summary>
+public sealed record EnrollResponse(string AgentKey, string ExpiresAt, string TenantSlug);
