@@ -1,4 +1,5 @@
 using Avalonia;
+using Cyvevio.DirScan.Services;
 
 namespace Cyvevio.DirScan;
 
@@ -8,6 +9,12 @@ internal static class Program
     public static void Main(string[] args)
     {
         App.Preview = args.Contains("--preview");
+        // The process ends after this handler, so the report is sent off the UI thread and waited for briefly.
+        AppDomain.CurrentDomain.UnhandledException += (_, e) =>
+        {
+            if (e.ExceptionObject is Exception ex) Task.Run(() => ErrorReportSender.SendAsync(ex)).Wait(TimeSpan.FromSeconds(5));
+        };
+        TaskScheduler.UnobservedTaskException += (_, e) => _ = ErrorReportSender.SendAsync(e.Exception);
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for the Cyvevio server (not the real service): pairing claim/status/complete, consent, plan,
 // ingest and error reports as the agent calls them, plus /stub/approve (what the operator's web console
-// does) and /stub/ingested, /stub/errors to see what arrived. Codes, tenant and plan come from
+// does) and /stub/ingested, /stub/errors, /stub/consents to see what arrived. Codes, tenant and plan come from
 // data/stub-data.json; everything received is kept in memory only.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
@@ -94,5 +94,6 @@ public sealed class CyvevioStub
         });
         app.MapGet("/stub/ingested", () => Results.Json(Ingested));
         app.MapGet("/stub/errors", () => Results.Json(Errors));
+        app.MapGet("/stub/consents", () => Results.Json(Consents));
     }
 }
