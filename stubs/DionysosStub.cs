@@ -1,7 +1,8 @@
 // Stand-in for the 디오니소스 web ERP (not the real product): /dionysos/login starts a session and sets its
 // JSESSIONID cookie, as the user's own ERP login does; the service URL reads a platform XML query (the
 // agent's request format), and answers ErrorCode/ErrorMsg and one Dataset holding one page of the rows
-// in data/stub-data.json at or after the watermark search parameter. An unknown session gets -200.
+// in data/stub-data.json at or after the watermark search parameter. An unknown session gets -200;
+// POST /stub/dionysos/forget drops every session, as a restart of the ERP would.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
@@ -32,6 +33,7 @@ public sealed class DionysosStub
             ctx.Response.Cookies.Append("JSESSIONID", id);
             return Results.Json(new { cookie = "JSESSIONID=" + id, gv_dbUid = (string?)_data["dionysosDbUid"] });
         });
+        app.MapPost("/stub/dionysos/forget", () => { Sessions.Clear(); return Results.NoContent(); });
         app.MapPost("/dionysos/service", async (HttpContext ctx) =>
         {
             var session = ctx.Request.Cookies["JSESSIONID"];

@@ -6,7 +6,4 @@ var sql = args.Length > 1 ? int.Parse(args[1]) : 14330;
 await using var stubs = await StubServers.StartAsync(http, sql);
 Console.WriteLine($"Cyvevio server + 디오니소스 ERP stand-in: {stubs.BaseUrl}");
 Console.WriteLine($"SQL Server stand-in (TDS): 127.0.0.1,{stubs.Sql.Port}");
-var done = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; done.TrySetResult(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => done.TrySetResult();
-await done.Task;
+await stubs.WaitForShutdownAsync();

@@ -34,9 +34,13 @@ public sealed class StubServers : IAsyncDisposable
         cyvevio.Map(app);
         var dionysos = new DionysosStub(data, cyvevio);
         dionysos.Map(app);
+        app.MapPost("/stub/sql/stop", async () => { await sql.DisposeAsync(); return Results.NoContent(); });
         await app.StartAsync();
         return new StubServers(app, app.Urls.First(), cyvevio, dionysos, sql);
     }
+
+    /// <summary>Until Ctrl+C or SIGTERM.</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
     public async ValueTask DisposeAsync()
     {

@@ -187,7 +187,7 @@ public sealed partial class RunViewModel : ObservableObject
         UpdatePreview();
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanEditSchedule))]
     private void ApplyCron()
     {
         CronStatus = null;
@@ -227,6 +227,7 @@ public sealed partial class RunViewModel : ObservableObject
         var cron = EditingCron;
         CronPreview = null;
         CronError = null;
+        CronStatus = null;
         if (string.IsNullOrEmpty(cron) || Parse(cron) is not { } expr) return;
         var times = expr.GetOccurrences(DateTimeOffset.Now, DateTimeOffset.Now.AddYears(1), TimeZoneInfo.Local)
             .Take(3).Select(t => t.ToString("MM-dd (ddd) HH:mm"));
@@ -245,6 +246,7 @@ public sealed partial class RunViewModel : ObservableObject
         OnPropertyChanged(nameof(NextRunDetail));
         OnPropertyChanged(nameof(IsManaged));
         OnPropertyChanged(nameof(CanEditSchedule));
+        ApplyCronCommand.NotifyCanExecuteChanged();
     }
 
     /// <summary>다음 수집 시각이 지났고 수집 중이 아니면 증분 수집을 시작한다.</summary>
