@@ -254,7 +254,6 @@ public sealed partial class RunViewModel : ObservableObject
     {
         if (IsRunning || _nextRun is not { } due || now < due) return;
         await CollectAsync(false);
-        UpdateSchedule(DateTimeOffset.Now > now ? DateTimeOffset.Now : now);
     }
 
     private async Task TimerLoopAsync()
