@@ -12,7 +12,7 @@ public sealed record AgentPlan(string? Cron, List<PlanTable> Tables, DionysosSer
 /// <summary>수집할 테이블과 증분 기준 열.</summary>
 public sealed record PlanTable(string Name, string? WatermarkColumn);
 
-/// <summary>에이전트 키로 부르는 서버 API(/agents/plan, /agents/ingest, /agents/errors).</summary>
+/// <summary>에이전트 키로 부르는 서버 API(/agents/plan, /agents/ingest, /agents/consent, /agents/errors).</summary>
 public sealed class AgentApi
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(2) };
@@ -32,6 +32,12 @@ public sealed class AgentApi
     public async Task IngestAsync(string table, bool full, IReadOnlyList<Dictionary<string, object?>> rows)
     {
         using var response = await Send(HttpMethod.Post, "ingest", new { table, full, rows });
+    }
+
+    /// <summary>수집 동의를 서버에 기록한다.</summary>
+    public async Task PostConsentAsync(int version, string? note)
+    {
+        using var response = await Send(HttpMethod.Post, "consent", new { version, note });
     }
 
     internal async Task PostErrorAsync(ErrorReport report)

@@ -127,7 +127,7 @@ public sealed partial class ConnectViewModel : ObservableObject
     // ── 저장된 수호천사 연결 ──
 
     public bool HasSavedConnection => IsErpSelected && _page == Page.Suho && Saved is not null;
-    public string SavedServer => Saved is { } c ? Display(c) : "";
+    public string SavedServer => Saved is { } c ? SuhoDatabase.DataSource(c) : "";
     public string SavedDatabase => Saved?.Database ?? "";
     public string EditConnectionLabel => _isEditing ? "연결 변경 닫기" : "연결 설정 변경";
     [ObservableProperty] private bool _isChecking;
@@ -141,7 +141,7 @@ public sealed partial class ConnectViewModel : ObservableObject
         try
         {
             await new SuhoDatabase(saved).TestAsync();
-            ShowResult(true, "연결 상태가 정상입니다", $"{Display(saved)} · {saved.Database}에 접속했습니다.");
+            ShowResult(true, "연결 상태가 정상입니다", $"{SuhoDatabase.DataSource(saved)} · {saved.Database}에 접속했습니다.");
         }
         catch (Exception ex) { ShowResult(false, "연결하지 못했습니다", Errs.Flatten(ex)); }
         finally { IsChecking = false; }
@@ -243,6 +243,7 @@ public sealed partial class ConnectViewModel : ObservableObject
         var lines = new List<string>();
         foreach (var place in places)
         {
+            var display = SuhoDatabase.DataSource(place);
             try
             {
                 var names = await new SuhoDatabase(place).ListDatabasesAsync();
@@ -254,13 +255,13 @@ public sealed partial class ConnectViewModel : ObservableObject
                         Server = place.Server, Port = place.Port, Instance = place.Instance,
                         User = place.User, Password = place.Password, Database = name,
                     };
-                    Candidates.Add(new DiscoveryCandidate(connection, name, Display(place), $"{Display(place)} · {name} · {(place.User is null ? "Windows 로그인" : place.User)}"));
+                    Candidates.Add(new DiscoveryCandidate(connection, name, display, $"{display} · {name} · {(place.User is null ? "Windows 로그인" : place.User)}"));
                 }
-                lines.Add($"{Display(place)}: 데이터베이스 {names.Count}개");
+                lines.Add($"{display}: 데이터베이스 {names.Count}개");
             }
             catch (Exception ex)
             {
-                lines.Add($"{Display(place)}: {Errs.Flatten(ex)}");
+                lines.Add($"{display}: {Errs.Flatten(ex)}");
                 if (manual) ManualError = "연결하지 못했습니다: " + Errs.Flatten(ex);
             }
         }
@@ -307,6 +308,4 @@ public sealed partial class ConnectViewModel : ObservableObject
         ResultMessage = message;
         HasResult = true;
     }
-
-    private static string Display(SuhoConnection c) => SuhoDatabase.DataSource(c);
 }
