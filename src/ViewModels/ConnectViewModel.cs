@@ -47,6 +47,14 @@ public sealed partial class ConnectViewModel : ObservableObject
         Changed();
     }
 
+    /// <summary>탭을 다시 고를 때 저장된 설정과 디오니소스 세션을 다시 읽는다. 보던 화면과 찾은 후보는 그대로 둔다.</summary>
+    internal void Reload()
+    {
+        try { _settings = SettingsStore.Load(); }
+        catch (Exception ex) { ErrorMessage = Errs.Flatten(ex); }
+        Changed();
+    }
+
     [ObservableProperty] private bool _isLoading;
 
     [ObservableProperty]
@@ -247,7 +255,7 @@ public sealed partial class ConnectViewModel : ObservableObject
             try
             {
                 var names = await new SuhoDatabase(place).ListDatabasesAsync();
-                if (!string.IsNullOrEmpty(place.Database)) names = names.Where(n => n == place.Database).ToList();
+                if (!string.IsNullOrEmpty(place.Database)) names = names.Where(n => string.Equals(n, place.Database, StringComparison.OrdinalIgnoreCase)).ToList();
                 foreach (var name in names)
                 {
                     var connection = new SuhoConnection

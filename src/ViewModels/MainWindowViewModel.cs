@@ -26,6 +26,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     public bool IsPaired => Run is not null;
 
+    /// <summary>고른 탭(0: 수집 현황, 1: ERP 연결). 탭을 고르면 그 탭이 보여 주는 것을 다시 읽는다.</summary>
+    [ObservableProperty] private int _selectedTab;
+
+    partial void OnSelectedTabChanged(int value)
+    {
+        if (value == 0) Run?.RefreshCommand.Execute(null);
+        else Connect?.Reload();
+    }
+
     private void OnPaired()
     {
         Connect = new ConnectViewModel();

@@ -1,3 +1,5 @@
+using Cyvevio.DirScan.Services;
+using Cyvevio.DirScan.Services.Enroll;
 using Cyvevio.DirScan.Services.State;
 using Cyvevio.DirScan.ViewModels;
 using Xunit;
@@ -52,6 +54,27 @@ public sealed class ConnectTests(StandIns standIns) : AgentTest(standIns)
         Assert.False(reloaded.ChooseDionysosCommand.CanExecute(null));
         reloaded.BackToExistingCommand.Execute(null);
         Assert.True(reloaded.HasSavedConnection);
+    }
+
+    [Fact]
+    public async Task Selecting_the_run_tab_after_confirming_a_connection_shows_the_new_erp()
+    {
+        await Pair();
+        var main = new MainWindowViewModel(new LiveEnrollmentFlow(new CyvevioBridge()));
+        main.SelectedTab = 1;
+        var connect = main.Connect!;
+        await connect.Loaded;
+        (connect.ManualServer, connect.ManualPort, connect.ManualUser, connect.ManualPassword) = ("127.0.0.1", Stubs.Sql.Port.ToString(), "suho_reader", "Suho!2026");
+        connect.ManualDatabase = "SHHO001"; // SQL Server compares database names without regard to case.
+        await connect.SearchManualCommand.ExecuteAsync(null);
+        connect.ConfirmCandidateCommand.Execute(null);
+        Assert.Equal("ERP 미연결", main.Run!.SourceName);
+
+        main.SelectedTab = 0;
+        Assert.Equal("수호천사", main.Run.SourceName);
+        Assert.Equal("shho001", main.Run.TargetSchema);
+        await main.Run.RefreshCommand.ExecutionTask!;
+        Assert.Equal(["customers", "sales"], main.Run.TablePlans);
     }
 
     [Fact]
