@@ -8,12 +8,10 @@ namespace Cyvevio.DirScan.Tests;
 
 public sealed class ConnectTests(StandIns standIns) : AgentTest(standIns)
 {
-    private ConnectViewModel ManualForm(string password)
+    private ConnectViewModel ManualForm(string password, ConnectViewModel? vm = null)
     {
-        var vm = new ConnectViewModel
-        {
-            ManualServer = "127.0.0.1", ManualPort = Stubs.Sql.Port.ToString(), ManualUser = "suho_reader", ManualPassword = password,
-        };
+        vm ??= new ConnectViewModel();
+        (vm.ManualServer, vm.ManualPort, vm.ManualUser, vm.ManualPassword) = ("127.0.0.1", Stubs.Sql.Port.ToString(), "suho_reader", password);
         return vm;
     }
 
@@ -62,9 +60,8 @@ public sealed class ConnectTests(StandIns standIns) : AgentTest(standIns)
         await Pair();
         var main = new MainWindowViewModel(new LiveEnrollmentFlow(new CyvevioBridge()));
         main.SelectedTab = 1;
-        var connect = main.Connect!;
+        var connect = ManualForm("Suho!2026", main.Connect);
         await connect.Loaded;
-        (connect.ManualServer, connect.ManualPort, connect.ManualUser, connect.ManualPassword) = ("127.0.0.1", Stubs.Sql.Port.ToString(), "suho_reader", "Suho!2026");
         connect.ManualDatabase = "SHHO001"; // SQL Server compares database names without regard to case.
         await connect.SearchManualCommand.ExecuteAsync(null);
         connect.ConfirmCandidateCommand.Execute(null);
