@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Cyvevio.DirScan.Services;
@@ -86,6 +87,11 @@ public sealed class DionysosTests(StandIns standIns) : AgentTest(standIns)
         Assert.Equal("2023-02-28 00:00:00.000", DionysosPeriodBinds.ToWatermark("20230231"));
         Assert.Null(DionysosPeriodBinds.ToWatermark("2024-03"));
         Assert.Null(DionysosPeriodBinds.ToWatermark("1900-01-01"));
+        // SQL Server의 datetime 열은 DateTime으로 온다: 월/일/년 순 문화권에서도 그 날짜가 watermark가 된다.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        try { Assert.Equal("2026-12-05 00:00:00.000", DionysosPeriodBinds.ToWatermark(new DateTime(2026, 12, 5, 15, 30, 0))); }
+        finally { CultureInfo.CurrentCulture = culture; }
         var prev = DionysosPeriodBinds.PrevMonth("20240315");
         Assert.Equal(("202402", "2024-02-01", "2024-02-29"), (prev["V_PRE_YYMM"], prev["V_PRE_SDT"], prev["V_PRE_EDT"]));
     }

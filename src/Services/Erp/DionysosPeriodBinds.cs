@@ -38,7 +38,13 @@ internal static class DionysosPeriodBinds
     /// </summary>
     public static string? ToWatermark(object? value)
     {
-        var s = value?.ToString() ?? "";
+        // Date values are written year-first, whatever the PC's culture would print for them.
+        var s = value switch
+        {
+            System.DateTime t => t.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture),
+            System.DateTimeOffset t => t.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture),
+            _ => value?.ToString() ?? "",
+        };
         var d = new string(s.Where(char.IsDigit).ToArray());
         if (d.Length < 8) return null;
         var dt = ParseYmd(d[..8]);
