@@ -49,11 +49,10 @@ public static class DionysosSessionStore
             var protectedText = System.IO.File.ReadAllText(path);
             var unwrapped = Cyvevio.DirScan.Services.State.SecretProtector.Unprotect(protectedText);
             if (string.IsNullOrEmpty(unwrapped)) return null;
-            var raw = unwrapped!;
 
             // Property names are matched case-insensitively, so a differently cased file still
             // loads.
-            var s = System.Text.Json.JsonSerializer.Deserialize<Stored>(raw, Json);
+            var s = System.Text.Json.JsonSerializer.Deserialize<Stored>(unwrapped, Json);
             // cookie 形式の最低限の検証(attacker-controlled ファイルを盲信しない)。
             if (s is null || string.IsNullOrWhiteSpace(s.Cookie)
                 || s.Cookie.IndexOf("JSESSIONID", System.StringComparison.OrdinalIgnoreCase) < 0)
